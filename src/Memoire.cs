@@ -66,7 +66,7 @@ public sealed class Memoire
             // content is complete.
             var tmp = Fichier + ".tmp";
             File.WriteAllText(tmp, JsonSerializer.Serialize(this, Opt), new System.Text.UTF8Encoding(false));
-            File.Move(tmp, Fichier, overwrite: true);   // remplacé en une fois, jamais à moitié écrit
+            if (File.Exists(Fichier)) File.Replace(tmp, Fichier, null); else File.Move(tmp, Fichier);   // remplacé en une fois, jamais à moitié écrit
         }
         catch { }
     }

@@ -121,7 +121,7 @@ internal static class Pays
         // trié en français, sans tenir compte des accents ni des majuscules
         noms.Where(n => n != Inconnu)
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .OrderBy(n => n, StringComparer.Create(new System.Globalization.CultureInfo("fr-CA"),
-                System.Globalization.CompareOptions.IgnoreCase | System.Globalization.CompareOptions.IgnoreNonSpace))
+            .OrderBy(n => n, Comparer<string>.Create((a, b) => string.Compare(a, b, System.Globalization.CultureInfo.GetCultureInfo("fr-CA"),
+                System.Globalization.CompareOptions.IgnoreCase | System.Globalization.CompareOptions.IgnoreNonSpace)))
             .ToList();
 }

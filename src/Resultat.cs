@@ -18,6 +18,7 @@ public sealed class Resultat
     /// A display name, used as-is by Rangeur as a folder name under the root.
     /// </summary>
     public string Pays { get; set; } = "";
+    public string? Code { get; set; }                               // le code pays trouvé
     public Etat Etat { get; set; }
     public string? Note { get; set; }
 
@@ -27,4 +28,9 @@ public sealed class Resultat
     public string? SourceMbz { get; set; }                          // artiste MusicBrainz trouvé
     public Dictionary<string, string>? AlbumPays { get; set; }      // album → pays, s'il y en a d'autres
     public string? Raison { get; set; }                             // la consigne utilisée (conseils)
+}
+
+/// <summary>Un candidat de la recherche, tel qu'il est gardé dans memoire.json.</summary>
+public sealed class CandidatData
+{
 }

@@ -1,0 +1,70 @@
+namespace PaysMusiqueFacile.Tests;
+
+public class FenetreTests
+{
+    private static string Preparer(params string[] artistes)
+    {
+        Environment.SetEnvironmentVariable("PAYS_APPLI", Aide.Temporaire());
+        var musique = Aide.Musique(artistes.Select(a => Path.Combine(a, "Album")).ToArray());
+        new Memoire { Dossier = musique }.Enregistrer();
+        return musique;
+    }
+
+    private static DataGridViewRow Ligne(Form f, string artiste)
+        => Aide.Controle<DataGridView>(f, "grille").Rows.Cast<DataGridViewRow>().Single(l => (string)l.Cells[0].Value == artiste);
+
+    [Fact]
+    public void UneCorrectionALaMainEstGardee()
+    {
+        Preparer("Alpha", "Beta");
+        Aide.Fenetre(f =>
+        {
+            Assert.Equal(2, Aide.Controle<DataGridView>(f, "grille").Rows.Count);
+            Ligne(f, "Alpha").Cells[1].Value = "Canada";
+            Aide.Controle<CheckBox>(f, "inconnus").Checked = false;
+            Assert.Equal(Etat.Manuel, Ligne(f, "Alpha").Cells[2].Value);
+            return Task.CompletedTask;
+        });
+
+        var m = Memoire.Charger();
+        Assert.Equal("Canada", m.Artistes["Alpha"].Pays);
+        Assert.Equal(Etat.Manuel, m.Artistes["Alpha"].Etat);
+        Assert.False(m.Artistes.ContainsKey("Beta"));
+        Assert.False(m.InconnusDansDossier);
+    }
+
+    [Fact]
+    public void RangerPuisDefaire()
+    {
+        var musique = Preparer("Alpha", "Beta", "Gamma");
+        Aide.Fenetre(f =>
+        {
+            var defaire = Aide.Controle<Button>(f, "defaire");
+            var inconnus = Aide.Controle<CheckBox>(f, "inconnus");
+            Assert.False(defaire.Enabled);
+            Ligne(f, "Alpha").Cells[1].Value = "Canada";
+            Ligne(f, "Beta").Cells[1].Value = Pays.Inconnu;
+
+            // case décochée : l'inconnu reste en place, Gamma (pas cherché) aussi
+            inconnus.Checked = false;
+            Aide.Controle<Button>(f, "ranger").PerformClick();
+            Assert.True(Directory.Exists(Path.Combine(musique, "Canada", "Alpha", "Album")));
+            Assert.True(Directory.Exists(Path.Combine(musique, "Beta")));
+            Assert.True(Directory.Exists(Path.Combine(musique, "Gamma")));
+            Assert.Equal(new[] { "Beta", "Gamma" }, Aide.Controle<DataGridView>(f, "grille").Rows.Cast<DataGridViewRow>().Select(l => (string)l.Cells[0].Value).OrderBy(a => a));
+            Assert.True(defaire.Enabled);
+
+            defaire.PerformClick();
+            Assert.True(Directory.Exists(Path.Combine(musique, "Alpha", "Album")));
+            Assert.False(Directory.Exists(Path.Combine(musique, "Canada")));
+            Assert.False(defaire.Enabled);
+
+            // case cochée : l'inconnu va dans « Pays inconnu »
+            inconnus.Checked = true;
+            Aide.Controle<Button>(f, "ranger").PerformClick();
+            Assert.True(Directory.Exists(Path.Combine(musique, "Canada", "Alpha")));
+            Assert.True(Directory.Exists(Path.Combine(musique, Pays.Inconnu, "Beta")));
+            return Task.CompletedTask;
+        });
+    }
+}
