@@ -45,8 +45,6 @@ internal sealed class FenetrePrincipale : Form
         arreter.Click += (_, _) => arret?.Cancel();
         ranger.Click += (_, _) => Ranger();
         defaire.Click += (_, _) => { var (n, pb) = Rangeur.Defaire(); Bilan("Remis", n, pb); };
-        // le choix dans la liste compte tout de suite, sans attendre de quitter la case
-        grille.CurrentCellDirtyStateChanged += (_, _) => { if (grille.IsCurrentCellDirty) grille.CommitEdit(DataGridViewDataErrorContexts.Commit); };
         grille.CellValueChanged += (_, e) => { if (e.RowIndex >= 0 && e.ColumnIndex == 1) Corriger(grille.Rows[e.RowIndex]); };
 
         Lister();
@@ -84,7 +82,8 @@ internal sealed class FenetrePrincipale : Form
     // Une correction à la main : seulement si le pays choisi n'est pas déjà celui qu'on a.
     private void Corriger(DataGridViewRow ligne)
     {
-        if (ligne.Cells[1].Value is not string pays) return;
+        // une case vide n'est pas un choix (Mono en met une en ouvrant la liste d'une case pas encore éditée)
+        if (ligne.Cells[1].Value is not string pays || pays == "") return;
         var a = Artiste(ligne);
         if (memoire.Artistes.TryGetValue(a, out var r) && r.Pays == pays) return;
         if (r == null) memoire.Artistes[a] = r = new Resultat();

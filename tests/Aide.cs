@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using PaysMusiqueFacile;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -31,8 +33,23 @@ static class Aide
         { UseShellExecute = false };
         foreach (var v in variables) psi.EnvironmentVariables[v.Key] = v.Value;
         using var p = Process.Start(psi)!;
-        Assert.True(p.WaitForExit(300_000), "le programme ne s'est pas terminé");
+        Assert.True(p.WaitForExit(120_000), "le programme ne s'est pas terminé");
         Assert.Equal(0, p.ExitCode);
+    }
+
+    // Un seul fil pour toutes les fenêtres : sous Mono, la suite d'un await revient toujours
+    // au premier fil d'interface créé dans le processus.
+    private static readonly Control fil = Fil();
+
+    private static Control Fil()
+    {
+        Control? c = null;
+        using var pret = new ManualResetEventSlim();
+        var t = new Thread(() => { c = new Control(); c.CreateControl(); pret.Set(); Application.Run(); }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        pret.Wait();
+        return c!;
     }
 
     /// <summary>
@@ -41,8 +58,8 @@ static class Aide
     /// </summary>
     public static void Fenetre(Func<FenetrePrincipale, Task> etapes)
     {
-        Exception? erreur = null;
-        var t = new Thread(() =>
+        var fin = new TaskCompletionSource<bool>();
+        fil.BeginInvoke((Action)(() =>
         {
             var f = new FenetrePrincipale();
             var minuterie = new System.Windows.Forms.Timer { Interval = 200 };
@@ -53,17 +70,46 @@ static class Aide
             f.Shown += async (_, _) =>
             {
                 minuterie.Start();
+                Exception? erreur = null;
                 try { await etapes(f); }
                 catch (Exception e) { erreur = e; }
+                minuterie.Dispose();
                 f.Close();
+                if (erreur == null) fin.SetResult(true); else fin.SetException(erreur);
             };
-            Application.Run(f);
-        });
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
-        if (erreur != null) throw new Exception("dans la fenêtre", erreur);
+            f.Show();
+        }));
+        Assert.True(fin.Task.Wait(TimeSpan.FromMinutes(2)), "la fenêtre ne finit pas");
     }
 
     public static T Controle<T>(Form f, string nom) where T : Control => (T)f.Controls.Find(nom, true)[0];
+}
+
+/// <summary>Le bouchon MusicBrainz et Wikidata (stubs/), lancé sur un port libre, et ses adresses.</summary>
+sealed class Bouchon : IDisposable
+{
+    private readonly Process serveur;
+    public Dictionary<string, string> Variables { get; }
+
+    public Bouchon()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        var exe = Path.Combine(AppContext.BaseDirectory, "ServeurBouchon.exe");
+        serveur = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        Assert.NotNull(serveur.StandardOutput.ReadLine());   // « prêt »
+        Variables = new()
+        {
+            ["PAYS_MUSICBRAINZ"] = $"http://127.0.0.1:{port}/ws/2/",
+            ["PAYS_WIKIDATA"] = $"http://127.0.0.1:{port}/w/api.php",
+        };
+    }
+
+    public void Dispose()
+    {
+        serveur.Kill();
+        serveur.Dispose();
+    }
 }

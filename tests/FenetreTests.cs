@@ -67,4 +67,47 @@ public class FenetreTests
             return Task.CompletedTask;
         });
     }
+
+    private static async Task Attendre(Button b)
+    {
+        for (int i = 0; i < 600 && !b.Enabled; i++) await Task.Delay(100);
+        Assert.True(b.Enabled, "la recherche ne finit pas");
+    }
+
+    [Fact]
+    public void LaRechercheRemplitLesLignes()
+    {
+        using var bouchon = new Bouchon();
+        foreach (var v in bouchon.Variables) Environment.SetEnvironmentVariable(v.Key, v.Value);
+        Preparer("Les Cowboys Fringants", "Groupe Introuvable");
+        Aide.Fenetre(async f =>
+        {
+            var chercher = Aide.Controle<Button>(f, "chercher");
+            chercher.PerformClick();
+            Assert.False(chercher.Enabled);
+            await Attendre(chercher);
+            var l = Ligne(f, "Les Cowboys Fringants");
+            Assert.Equal(new object[] { "Canada", Etat.Sur, "nom trouvé" }, l.Cells.Cast<DataGridViewCell>().Skip(1).Select(c => c.Value));
+            Assert.Equal(Etat.PasTrouve, Ligne(f, "Groupe Introuvable").Cells[2].Value);
+        });
+        var m = Memoire.Charger();
+        Assert.Equal("Canada", m.Artistes["Les Cowboys Fringants"].Pays);
+        Assert.Equal(Pays.Inconnu, m.Artistes["Groupe Introuvable"].Pays);
+    }
+
+    [Fact]
+    public void ArreterLaRecherche()
+    {
+        using var bouchon = new Bouchon();
+        foreach (var v in bouchon.Variables) Environment.SetEnvironmentVariable(v.Key, v.Value);
+        Preparer("Les Cowboys Fringants", "Groupe Introuvable");
+        Aide.Fenetre(async f =>
+        {
+            Aide.Controle<Button>(f, "chercher").PerformClick();
+            Aide.Controle<Button>(f, "arreter").PerformClick();
+            await Attendre(Aide.Controle<Button>(f, "chercher"));
+            Assert.Null(Ligne(f, "Les Cowboys Fringants").Cells[1].Value);
+        });
+        Assert.Empty(Memoire.Charger().Artistes);
+    }
 }
