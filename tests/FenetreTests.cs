@@ -21,6 +21,7 @@ public class FenetreTests
         {
             Assert.Equal(2, Aide.Controle<DataGridView>(f, "grille").Rows.Count);
             Ligne(f, "Alpha").Cells[1].Value = "Canada";
+            Ligne(f, "Beta").Cells[1].Value = "";            // ce que Mono met en ouvrant la liste : pas un choix
             Aide.Controle<CheckBox>(f, "inconnus").Checked = false;
             Assert.Equal(Etat.Manuel, Ligne(f, "Alpha").Cells[2].Value);
             return Task.CompletedTask;
@@ -74,12 +75,19 @@ public class FenetreTests
         Assert.True(b.Enabled, "la recherche ne finit pas");
     }
 
+    // le bouchon lancé, Chercheur dirigé vers lui, et deux artistes : un trouvé, un introuvable
+    private static Bouchon PreparerLaRecherche()
+    {
+        var bouchon = new Bouchon();
+        foreach (var v in bouchon.Variables) Environment.SetEnvironmentVariable(v.Key, v.Value);
+        Preparer("Les Cowboys Fringants", "Groupe Introuvable");
+        return bouchon;
+    }
+
     [Fact]
     public void LaRechercheRemplitLesLignes()
     {
-        using var bouchon = new Bouchon();
-        foreach (var v in bouchon.Variables) Environment.SetEnvironmentVariable(v.Key, v.Value);
-        Preparer("Les Cowboys Fringants", "Groupe Introuvable");
+        using var bouchon = PreparerLaRecherche();
         Aide.Fenetre(async f =>
         {
             var chercher = Aide.Controle<Button>(f, "chercher");
@@ -98,9 +106,7 @@ public class FenetreTests
     [Fact]
     public void ArreterLaRecherche()
     {
-        using var bouchon = new Bouchon();
-        foreach (var v in bouchon.Variables) Environment.SetEnvironmentVariable(v.Key, v.Value);
-        Preparer("Les Cowboys Fringants", "Groupe Introuvable");
+        using var bouchon = PreparerLaRecherche();
         Aide.Fenetre(async f =>
         {
             Aide.Controle<Button>(f, "chercher").PerformClick();
