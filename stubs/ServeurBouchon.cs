@@ -55,18 +55,19 @@ static class ServeurBouchon
 
         var morceaux = chemin.Substring(chemin.IndexOf("/ws/2/") + 6).Split('/');
         string requete = q["query"] ?? "";
+        string nom = Simple(Phrase(requete, "artist")), titre = Simple(Phrase(requete, "releasegroup"));
         return (morceaux[0], morceaux.Length > 1 ? morceaux[1] : "") switch
         {
             ("artist", "") => new JsonObject { ["artists"] = Tableau(Liste("artistes")
                 .Where(a => new[] { (string?)a["name"], (string?)a["sort-name"] }
-                    .Concat(Liste(a, "aliases").Select(x => (string?)x)).Any(n => Simple(n) == Simple(Phrase(requete, "artist"))))
+                    .Concat(Liste(a, "aliases").Select(x => (string?)x)).Any(n => Simple(n) == nom))
                 .Select(a => Artiste(a, 100))) },
-            ("artist", var id) => Liste("artistes").FirstOrDefault(a => (string?)a["id"] == id) is { } a ? Artiste(a, null) : null,
+            ("artist", var id) => Par("artistes", id) is { } a ? Artiste(a, null) : null,
             ("release-group", "") => new JsonObject { ["release-groups"] = Tableau(Liste("albums")
-                .Where(g => Simple((string?)g["titre"]) == Simple(Phrase(requete, "releasegroup")))
+                .Where(g => Simple((string?)g["titre"]) == titre)
                 .Select(g =>
                 {
-                    var a = Liste("artistes").First(x => (string?)x["id"] == (string?)g["artiste"]);
+                    var a = Par("artistes", (string?)g["artiste"])!;
                     return new JsonObject
                     {
                         ["title"] = (string?)g["titre"],
@@ -85,6 +86,7 @@ static class ServeurBouchon
     private static IEnumerable<JsonNode> Liste(string nom) => Liste(donnees, nom);
     private static IEnumerable<JsonNode> Liste(JsonNode n, string nom) => (n[nom] as JsonArray ?? new JsonArray()).Select(x => x!);
     private static JsonArray Tableau(IEnumerable<JsonNode> l) => new(l.ToArray());
+    private static JsonNode? Par(string liste, string? id) => Liste(liste).FirstOrDefault(x => (string?)x["id"] == id);
 
     // la valeur d'un champ de la recherche Lucene : champ:"valeur", guillemets échappés
     private static string Phrase(string requete, string champ)
@@ -111,7 +113,7 @@ static class ServeurBouchon
     // une zone : son code ISO si c'est un pays, et (area-rels) la zone dont elle fait partie
     private static JsonObject? Zone(string id, bool relations)
     {
-        var z = Liste("zones").FirstOrDefault(x => (string?)x["id"] == id);
+        var z = Par("zones", id);
         if (z == null) return null;
         var o = new JsonObject { ["id"] = id, ["name"] = (string?)z["name"] };
         if (z["code"] != null) o["iso-3166-1-codes"] = new JsonArray((string?)z["code"]);
@@ -127,7 +129,7 @@ static class ServeurBouchon
     // un élément Wikidata : ses déclarations, un identifiant Q… en objet, le reste en texte
     private static JsonObject Element(string id)
     {
-        var e = Liste("wikidata").FirstOrDefault(x => (string?)x["id"] == id);
+        var e = Par("wikidata", id);
         if (e == null) return new JsonObject { ["id"] = id, ["missing"] = "" };
         var declarations = new JsonObject();
         foreach (var p in (JsonObject)e["claims"]!)
