@@ -38,8 +38,9 @@ public sealed class Memoire
     {
         try
         {
-            // Any failure to read or parse falls through to a fresh Memoire, so a damaged file
-            // means starting from zero.
+            // A file that can't be parsed falls through to a fresh Memoire, so a damaged file
+            // means starting from zero. One that can't be read is an error, never an empty memory
+            // that the next save would write over it.
             if (File.Exists(Fichier))
             {
                 var m = JsonSerializer.Deserialize<Memoire>(File.ReadAllText(Fichier), Opt);
@@ -53,21 +54,17 @@ public sealed class Memoire
                 }
             }
         }
-        catch { }
+        catch (JsonException) { }
 
         return new Memoire();
     }
 
     public void Enregistrer()
     {
-        try
-        {
-            // Write to a temporary file first, so the real file is only replaced once the new
-            // content is complete.
-            var tmp = Fichier + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(this, Opt), new System.Text.UTF8Encoding(false));
-            if (File.Exists(Fichier)) File.Replace(tmp, Fichier, null); else File.Move(tmp, Fichier);   // remplacé en une fois, jamais à moitié écrit
-        }
-        catch { }
+        // Write to a temporary file first, so the real file is only replaced once the new
+        // content is complete. A failure goes to the caller, which shows it.
+        var tmp = Fichier + ".tmp";
+        File.WriteAllText(tmp, JsonSerializer.Serialize(this, Opt), new System.Text.UTF8Encoding(false));
+        if (File.Exists(Fichier)) File.Replace(tmp, Fichier, null); else File.Move(tmp, Fichier);   // remplacé en une fois, jamais à moitié écrit
     }
 }

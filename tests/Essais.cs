@@ -52,6 +52,9 @@ public class Essais
         var m = Memoire.Charger();
         Assert.Equal(Etat.AVerifier, m.Artistes["Bush"].Etat);
         Assert.Equal("DE", m.Artistes["Kraftwerk"].Code);
+        // memoire.json illisible un moment : une erreur, pas une mémoire vide qu'on enregistrerait par-dessus
+        using (new FileStream(Path.Combine(v["PAYS_APPLI"], "memoire.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => Memoire.Charger());
 
         // ranger seul : les pays sont repris de memoire.json
         Aide.Lancer(v, "--essai", musique, rapport, "ranger");
