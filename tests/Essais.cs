@@ -18,7 +18,7 @@ public class Essais
         Assert.Equal("Djibouti", noms[egypte - 2]);
         Assert.StartsWith("É", noms[egypte + 1]);
         Assert.Contains("Espagne", noms.Skip(egypte));
-        Assert.DoesNotContain("Pays inconnu", noms);
+        Assert.DoesNotContain(Pays.Inconnu, noms);
         Assert.Contains("France", noms);
     }
 
